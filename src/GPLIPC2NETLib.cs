@@ -217,6 +217,19 @@ namespace GPLIPC2NETLib
 
         [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         public virtual extern void Check();
+
+        public virtual extern event _IGplipcEvents_OnIpcEventHandler OnIpc;
+    }
+
+    /// <summary>
+    /// This is the interface callers create with new GplipcNet(). The compiler turns that into a
+    /// new GplipcNetClass through the CoClass attribute.
+    /// </summary>
+    [System.Runtime.InteropServices.ComImportAttribute()]
+    [System.Runtime.InteropServices.GuidAttribute("0A98CDB1-3229-11D4-BABD-0050044F3B88")]
+    [System.Runtime.InteropServices.CoClassAttribute(typeof(GplipcNetClass))]
+    public interface GplipcNet : IGplipc, _IGplipcEvents_Event
+    {
     }
 
     [System.Runtime.InteropServices.ComImportAttribute()]
@@ -275,4 +288,17 @@ namespace GPLIPC2NETLib
     /// </summary>
     [System.Runtime.InteropServices.ComVisible(false)]
     public delegate void _IGplipcEvents_OnIpcEventHandler();
+
+    /// <summary>
+    /// The runtime finds the event provider to create for a COM object through the
+    /// ComEventInterface attribute, and subscribes OnIpc handlers through it.
+    /// </summary>
+    [System.Runtime.InteropServices.ComEventInterfaceAttribute(typeof(_IGplipcEvents), typeof(_IGplipcEvents_EventProvider))]
+    [System.Runtime.InteropServices.TypeLibTypeAttribute(System.Runtime.InteropServices.TypeLibTypeFlags.FHidden)]
+    [System.Runtime.InteropServices.ComVisible(false)]
+    public interface _IGplipcEvents_Event
+    {
+
+        event _IGplipcEvents_OnIpcEventHandler OnIpc;
+    }
 }
