@@ -50,23 +50,7 @@ namespace GPLIPC2NETLib
             System.Runtime.InteropServices.ComTypes.IConnectionPoint tmpConnectionPoint = null;
             // This IID selects which connection point the container returns. A different value
             // finds a different outgoing interface or none.
-            System.Guid tmpIID = new System.Guid(new byte[] {
-                        179,
-                        205,
-                        152,
-                        10,
-                        41,
-                        50,
-                        212,
-                        17,
-                        186,
-                        189,
-                        0,
-                        80,
-                        4,
-                        79,
-                        59,
-                        136});
+            System.Guid tmpIID = typeof(_IGplipcEvents).GUID;
             // If the container has no matching connection point, the call fails and Init throws,
             // leaving m_ConnectionPoint null.
             this.m_ConnectionPointContainer.FindConnectionPoint(ref tmpIID, out tmpConnectionPoint);
