@@ -47,14 +47,12 @@ namespace GPLIPC2NETLib
 
         private void Init()
         {
-            System.Runtime.InteropServices.ComTypes.IConnectionPoint tmpConnectionPoint = null;
             // This IID selects which connection point the container returns. A different value
             // finds a different outgoing interface or none.
             System.Guid tmpIID = typeof(_IGplipcEvents).GUID;
             // If the container has no matching connection point, the call fails and Init throws,
             // leaving m_ConnectionPoint null.
-            this.m_ConnectionPointContainer.FindConnectionPoint(ref tmpIID, out tmpConnectionPoint);
-            this.m_ConnectionPoint = tmpConnectionPoint;
+            this.m_ConnectionPointContainer.FindConnectionPoint(ref tmpIID, out this.m_ConnectionPoint);
             this.m_aEventSinkHelpers = new System.Collections.ArrayList();
         }
 
