@@ -104,9 +104,8 @@ namespace GPLIPC2NETLib
                         // Only the first sink whose delegate equals the handler is removed. A
                         // handler added twice has to be removed twice, and a handler that was
                         // never added is ignored.
-                        if ((((sinkHelper.m_OnIpcDelegate != null) 
+                        if (sinkHelper.m_OnIpcDelegate != null
                                     && sinkHelper.m_OnIpcDelegate.Equals(handler)) 
-                                    == true))
                         {
                             this.m_aEventSinkHelpers.RemoveAt(i);
                             // The helper is removed from the list before Unadvise, so if Unadvise
